@@ -108,11 +108,16 @@ namespace ValdaLor.AccesoBaseDatos
 			// Siempre usamos los eventos update tradicionales
 			bool daddi = UsarCommandBuilder;
 			// Forces hand-built commands for this call and restores the caller's setting
-			// afterwards. If the overload throws, the restore is not reached and
-			// UsarCommandBuilder stays false.
+			// afterwards, also when the overload throws.
 			UsarCommandBuilder = false;
-			GrabarTabla(dt,true,true,true);
-			UsarCommandBuilder = daddi;
+			try
+			{
+				GrabarTabla(dt,true,true,true);
+			}
+			finally
+			{
+				UsarCommandBuilder = daddi;
+			}
 		}
 
 		virtual public object ValorParametro(IDbCommand cmd,string nombre)
@@ -190,13 +195,13 @@ namespace ValdaLor.AccesoBaseDatos
 							IDbDataParameter param = comando.Parameters[indice] as IDbDataParameter;
 							param.Value = ObtieneValor(dr,dc.ColumnName);
 						}
-						// Both parameter names get the same value. For a Modified row that is the
-						// current value, so a changed key column also sends its new value as @PK.
+						// @PK takes the original value, as MakeWhere does for the adapter, so a
+						// Modified row whose key changed is found under its old key.
 						indice = comando.Parameters.IndexOf("@PK"+dc.ColumnName);
 						if(indice > -1)
 						{
 							IDbDataParameter param = comando.Parameters[indice] as IDbDataParameter;
-							param.Value = ObtieneValor(dr,dc.ColumnName);
+							param.Value = dr[dc.ColumnName,DataRowVersion.Original];
 						}
 					}
 					// Each row runs by itself through EjecutarNoQuery. It shares a transaction
@@ -248,9 +253,9 @@ namespace ValdaLor.AccesoBaseDatos
 						dsMapping.ReadXml (reader);
 					}
 
-					// codigo is placed between quotes in the filter expression, so a code that
-					// contains a quote makes Select throw, and that ends in the catch below.
-					DataRow [] rows = dsMapping.Tables["Error"].Select("Codigo='"+codigo+"'");
+					// codigo is placed between quotes in the filter expression, so its own quotes
+					// are doubled.
+					DataRow [] rows = dsMapping.Tables["Error"].Select("Codigo='"+codigo.Replace("'","''")+"'");
 
 					if(rows.Length > 0)
 					{

@@ -359,9 +359,9 @@ namespace ValdaLor.AccesoBaseDatos
 			conn = new IBM.Data.DB2.DB2Connection(CadenaConexion);
 			conn.Open();
 			comando.Connection = conn;
-			val = comando.ExecuteReader(modo);
+			// The reader owns the connection: closing the reader closes it.
+			val = comando.ExecuteReader(modo | CommandBehavior.CloseConnection);
 
-			conn.Close();
 			return(val);
 		}
 		/// <summary>

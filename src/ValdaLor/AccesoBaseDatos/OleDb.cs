@@ -465,11 +465,9 @@ namespace ValdaLor.AccesoBaseDatos
 
             cnn.Open();
             comando.Connection = cnn;
-            // The reader is created on a connection that is closed on the next line; reading from
-            // it afterwards needs an open connection unless the behavior keeps the data some other
-            // way. Transaccion is not applied here.
-            Reader = comando.ExecuteReader(modo);
-            cnn.Close();
+            // The reader owns the connection: closing the reader closes it. Transaccion is not
+            // applied here.
+            Reader = comando.ExecuteReader(modo | CommandBehavior.CloseConnection);
             return Reader;
         }
 
@@ -635,12 +633,12 @@ namespace ValdaLor.AccesoBaseDatos
 					pos ++;
 					param = new OleDbParameter(col.ColumnName,GetOleDbType(col.DataType));
 					param.SourceColumn = col.ColumnName;
-					param.SourceVersion = DataRowVersion.Proposed;
+					param.SourceVersion = DataRowVersion.Current;
 					parametros.Add(param);
 				}
 			}
 			// The key parameters are added after the SET parameters, matching their order in the
-			// text: SET values use the Proposed version, WHERE keys use the Original version. This
+			// text: SET values use the Current version, WHERE keys use the Original version. This
 			// lets an update change a key value and still find the row.
 			sql.Append(this.MakeWhere(dt,parametros));
 			OleDbCommand cmd = (OleDbCommand)this.CrearComando (sql.ToString (),CommandType.Text );

@@ -365,11 +365,9 @@ namespace ValdaLor.AccesoBaseDatos
             conn.Open();
             comando.Connection = conn;
 
-            // The connection is closed right after this; reading the rows afterwards depends on
-            // what modo asks the reader to do.
-            reader = comando.ExecuteReader(modo);
+            // The reader owns the connection: closing the reader closes it.
+            reader = comando.ExecuteReader(modo | CommandBehavior.CloseConnection);
 
-            conn.Close();
             return reader;
         }
 
