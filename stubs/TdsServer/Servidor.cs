@@ -263,9 +263,9 @@ namespace TdsServer
 			{
 				int maximo = BitConverter.ToUInt16(m,p);
 				p += 7;
-				MemoryStream texto = new MemoryStream();
 				if(maximo == 0xFFFF)
 				{
+					MemoryStream texto = new MemoryStream();
 					// PLP: total length, then chunks until one of length 0
 					bool nulo = BitConverter.ToInt64(m,p) == -1;
 					p += 8;
