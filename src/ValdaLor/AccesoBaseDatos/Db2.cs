@@ -274,10 +274,16 @@ namespace ValdaLor.AccesoBaseDatos
 			{
 				comando.Transaction = Transaccion;
 			}
-			val = comando.ExecuteScalar();
-			if(Transaccion == null)
+			try
 			{
-				conn.Close();
+				val = comando.ExecuteScalar();
+			}
+			finally
+			{
+				if(Transaccion == null)
+				{
+					conn.Close();
+				}
 			}
 			return(val);
 		}
@@ -360,7 +366,15 @@ namespace ValdaLor.AccesoBaseDatos
 			conn.Open();
 			comando.Connection = conn;
 			// The reader owns the connection: closing the reader closes it.
-			val = comando.ExecuteReader(modo | CommandBehavior.CloseConnection);
+			try
+			{
+				val = comando.ExecuteReader(modo | CommandBehavior.CloseConnection);
+			}
+			catch
+			{
+				conn.Close();
+				throw;
+			}
 
 			return(val);
 		}

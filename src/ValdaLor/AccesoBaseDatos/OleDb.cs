@@ -365,13 +365,17 @@ namespace ValdaLor.AccesoBaseDatos
 			{
 				comando.Transaction = this.Transaccion ;
 			}
-			// There is no try/finally here, so if ExecuteScalar throws, a connection opened here
-			// is not closed.
-			rdo = comando.ExecuteScalar();
-			if (this.Transaccion == null)
+			try
 			{
-				cnn.Close();
+				rdo = comando.ExecuteScalar();
+			}
+			finally
+			{
+				if (this.Transaccion == null)
+				{
+					cnn.Close();
 
+				}
 			}
 			return rdo;
 		}
@@ -467,7 +471,15 @@ namespace ValdaLor.AccesoBaseDatos
             comando.Connection = cnn;
             // The reader owns the connection: closing the reader closes it. Transaccion is not
             // applied here.
-            Reader = comando.ExecuteReader(modo | CommandBehavior.CloseConnection);
+            try
+            {
+                Reader = comando.ExecuteReader(modo | CommandBehavior.CloseConnection);
+            }
+            catch
+            {
+                cnn.Close();
+                throw;
+            }
             return Reader;
         }
 

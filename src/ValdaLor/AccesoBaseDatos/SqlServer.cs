@@ -282,9 +282,15 @@ namespace ValdaLor.AccesoBaseDatos
             comando.Connection = conn;
             if (this.Transaccion != null)
                 comando.Transaction = this.Transaccion;
-            obj = comando.ExecuteScalar();
-            if (this.Transaccion == null)
-                conn.Close();
+            try
+            {
+                obj = comando.ExecuteScalar();
+            }
+            finally
+            {
+                if (this.Transaccion == null)
+                    conn.Close();
+            }
             return obj;
         }
 
@@ -366,7 +372,15 @@ namespace ValdaLor.AccesoBaseDatos
             comando.Connection = conn;
 
             // The reader owns the connection: closing the reader closes it.
-            reader = comando.ExecuteReader(modo | CommandBehavior.CloseConnection);
+            try
+            {
+                reader = comando.ExecuteReader(modo | CommandBehavior.CloseConnection);
+            }
+            catch
+            {
+                conn.Close();
+                throw;
+            }
 
             return reader;
         }
