@@ -106,7 +106,7 @@ namespace ValdaLor.AccesoBaseDatos
 		{
 
 			// Siempre usamos los eventos update tradicionales
-			bool daddi = UsarCommandBuilder;
+			bool usarCommandBuilderAnterior = UsarCommandBuilder;
 			// Forces hand-built commands for this call and restores the caller's setting
 			// afterwards, also when the overload throws.
 			UsarCommandBuilder = false;
@@ -116,7 +116,7 @@ namespace ValdaLor.AccesoBaseDatos
 			}
 			finally
 			{
-				UsarCommandBuilder = daddi;
+				UsarCommandBuilder = usarCommandBuilderAnterior;
 			}
 		}
 
