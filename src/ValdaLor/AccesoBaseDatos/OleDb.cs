@@ -38,13 +38,13 @@ namespace ValdaLor.AccesoBaseDatos
 		/// <summary>
 		/// Genera el comando para consultar datos
 		/// </summary>
-		/// <param name="OleDbs">Consulta</param>
+		/// <param name="sql">Consulta</param>
 		/// <param name="tipo">Tipo</param>
 		/// <returns>Comando</returns>
-		public override IDbCommand CrearComando(string OleDbs, CommandType tipo) 
+		public override IDbCommand CrearComando(string sql, CommandType tipo) 
 		{
  
-			OleDbCommand cmd = new OleDbCommand(OleDbs);   
+			OleDbCommand cmd = new OleDbCommand(sql);   
 			cmd.CommandType = tipo;
 			return (cmd);     
 		}
@@ -564,11 +564,10 @@ namespace ValdaLor.AccesoBaseDatos
 		/// <returns>comando generador de Inserciones en base de datos</returns>
 		private IDbCommand MakeInsert(DataTable dt) 
 		{
-			StringBuilder fieldClause = new StringBuilder(" values(");
-			// The names differ from their use: valueClause holds the column list and fieldClause
-			// holds the "?" markers. With columns Id (autoincrement), Name and Age the text is
+			StringBuilder valueClause = new StringBuilder(" values(");
+			// With columns Id (autoincrement), Name and Age the text is
 			// "insert into T(Name,Age)  values(?,?) ".
-			StringBuilder valueClause = new StringBuilder("(");
+			StringBuilder fieldClause = new StringBuilder("(");
 			int pos = 0;
 			ArrayList parametros = new System.Collections.ArrayList();
 			OleDbParameter param = null;
@@ -580,11 +579,11 @@ namespace ValdaLor.AccesoBaseDatos
 				{
 					if (pos > 0) 
 					{
-						fieldClause.Append(",");
 						valueClause.Append(",");
+						fieldClause.Append(",");
 					}
-					fieldClause.Append("?");
-					valueClause.Append(col.ColumnName);
+					valueClause.Append("?");
+					fieldClause.Append(col.ColumnName);
 					pos ++;
 					param = new OleDbParameter(col.ColumnName,GetOleDbType(col.DataType));
 					param.SourceColumn = col.ColumnName;
@@ -593,9 +592,9 @@ namespace ValdaLor.AccesoBaseDatos
 
 				}
 			}
-			fieldClause.Append(") ");
 			valueClause.Append(") ");
-			StringBuilder sql = new StringBuilder("insert into " + dt.TableName + valueClause.ToString() + fieldClause.ToString());
+			fieldClause.Append(") ");
+			StringBuilder sql = new StringBuilder("insert into " + dt.TableName + fieldClause.ToString() + valueClause.ToString());
 
 			OleDbCommand cmd = (OleDbCommand)this.CrearComando (sql.ToString (),CommandType.Text );
 			foreach (OleDbParameter p in parametros)
@@ -777,7 +776,7 @@ namespace ValdaLor.AccesoBaseDatos
 		/// <returns>retorna el resultado de un query como un Dataset</returns>
 		public override DataSet MergeRecordSet(string sql, string datasetname, string tablename)
         {
-            DataSet dt = new DataSet(datasetname) ;
+            DataSet ds = new DataSet(datasetname) ;
             ADODB.Connection db = new ADODB.Connection();
             ADODB.Recordset rs = new ADODB.Recordset() ;
             OleDbDataAdapter da = new OleDbDataAdapter();
@@ -785,9 +784,9 @@ namespace ValdaLor.AccesoBaseDatos
             rs.Open(sql, this.CadenaConexion, ADODB.CursorTypeEnum.adOpenDynamic, ADODB.LockTypeEnum.adLockBatchOptimistic, 1);
             // This Fill overload copies the ADO recordset into the named table. It reads rows from
             // the recordset and does not use a select command.
-            da.Fill(dt, rs, tablename);
+            da.Fill(ds, rs, tablename);
             db.Close();
-             return(dt);
+             return(ds);
 	        }
 	
 
