@@ -527,7 +527,7 @@ namespace ValdaLor.AccesoBaseDatos
 
 			string sqlInsert = "insert into "+owner+dt.TableName+sqlColumnas.ToString()+sqlValores.ToString();
 
-			DB2Command comando = (DB2Command)CrearComando(sqlInsert.ToString(),CommandType.Text);
+			DB2Command comando = (DB2Command)CrearComando(sqlInsert,CommandType.Text);
 			foreach(DB2Parameter p in parametros)
 			{
 				comando.Parameters.Add(p);

@@ -242,7 +242,7 @@ namespace ValdaLor.AccesoBaseDatos
                 // to the current connection and transaction so the adapter runs them inside it.
                 if (this.ComandoInsert != null)
                 {
-                    this.ComandoInsert.Connection = (OleDbConnection)conexion;
+                    this.ComandoInsert.Connection = conexion;
                     this.ComandoInsert.Transaction = trans;
                     adaptador.InsertCommand = this.ComandoInsert as OleDbCommand;
                     
@@ -265,7 +265,7 @@ namespace ValdaLor.AccesoBaseDatos
                 }
                 if (this.ComandoUpdate != null)
                 {
-                    this.ComandoUpdate.Connection = (OleDbConnection)conexion;
+                    this.ComandoUpdate.Connection = conexion;
                     this.ComandoUpdate.Transaction = trans;
                     adaptador.UpdateCommand = this.ComandoUpdate as OleDbCommand;
                     
@@ -286,7 +286,7 @@ namespace ValdaLor.AccesoBaseDatos
                 }
                 if (this.ComandoDelete != null)
                 {
-                    this.ComandoDelete.Connection = (OleDbConnection)conexion;
+                    this.ComandoDelete.Connection = conexion;
                     this.ComandoDelete.Transaction = trans;
                     adaptador.DeleteCommand = this.ComandoDelete as OleDbCommand;
                 }
@@ -799,21 +799,19 @@ namespace ValdaLor.AccesoBaseDatos
 		/// <param name="ex">Excepcion a analizar</param>
 		protected override Exception  ArmaException(Exception ex)
         {
-            Exception Resultado = ex;
-
             if (ex is OleDbException)
             {
                 OleDbException o = (OleDbException)ex;
                 string msgs = o.ErrorCode.ToString() + " " + o.Message;
                 // The raw message is looked up in "oledb.xml" to get a readable text; msgs, the
                 // error code followed by the message, is passed as the fallback.
-                msgs = this.MapeaError("oledb.xml", o.Message.ToString().Trim(), msgs);
+                msgs = this.MapeaError("oledb.xml", o.Message.Trim(), msgs);
                 return   new EasyExcepcion(ex, msgs);
             }
      
             // Exceptions that are not OleDbException are returned as they are, without being
             // wrapped.
-            return Resultado;
+            return ex;
 
         }
     }

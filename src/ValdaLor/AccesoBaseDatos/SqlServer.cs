@@ -529,7 +529,7 @@ namespace ValdaLor.AccesoBaseDatos
 
             string ins = "insert into " + dt.TableName + colBuilder.ToString() +
                 valBuilder.ToString();
-            SqlCommand cmd = (SqlCommand)this.CrearComando(ins.ToString(),
+            SqlCommand cmd = (SqlCommand)this.CrearComando(ins,
                 CommandType.Text);
 
             foreach (SqlParameter p in lstCols)
@@ -640,8 +640,6 @@ namespace ValdaLor.AccesoBaseDatos
         /// <returns>Excepción armada con mensajes detallados</returns>
         protected override Exception ArmaException(Exception ex)
         {
-            Exception nex = ex;
-
             if (ex is SqlException)
             {
                 SqlException sqlEx = (SqlException)ex;
@@ -654,7 +652,7 @@ namespace ValdaLor.AccesoBaseDatos
                 return new EasyExcepcion(ex, sError);
             }
             else
-                return nex;
+                return ex;
         }
     }
 }
