@@ -707,36 +707,19 @@ namespace ValdaLor.AccesoBaseDatos
 		/// <returns>tipo de datoOleDb</returns>
 		private OleDbType GetOleDbType(Type tp) 
 		{
-			// A new table is built on every call; the codes are indexes into the switch below.
 			// Char and String both map to OleDbType.Char.
-			Hashtable tc =  new Hashtable(22,0.5F);
-			tc.Add("System.Char" ,0);
-			tc.Add("System.String" , 1);
-			tc.Add("System.DateTime" , 2);
-			tc.Add("System.Int16" , 3);
-			tc.Add("System.Int32" , 4);
-			tc.Add("System.Decimal" , 5);
-			tc.Add("System.Int64" , 6);
-			tc.Add("System.Boolean" , 7);
-			tc.Add("System.Double"  , 8);
-			tc.Add("System.Byte"  , 9);
-			object codigo = tp.FullName == null ? null : tc[tp.FullName];
-			if (codigo != null)
+			switch (tp.FullName)
 			{
-				switch ((int) codigo)
-				{
-					case 0 :
-					case 1 : return OleDbType.Char;
-					case 2 : return OleDbType.DBTimeStamp ;
-					case 3 : return OleDbType.SmallInt;
-					case 4 : return OleDbType.Integer;
-					case 5 : return OleDbType.Decimal;
-					case 6 : return OleDbType.BigInt ;
-					case 7 : return OleDbType.Boolean ;
-					case 8 : return OleDbType.Double ;
-					case 9 : return OleDbType.TinyInt ;
-						
-				}
+				case "System.Char" :
+				case "System.String" : return OleDbType.Char;
+				case "System.DateTime" : return OleDbType.DBTimeStamp ;
+				case "System.Int16" : return OleDbType.SmallInt;
+				case "System.Int32" : return OleDbType.Integer;
+				case "System.Decimal" : return OleDbType.Decimal;
+				case "System.Int64" : return OleDbType.BigInt ;
+				case "System.Boolean" : return OleDbType.Boolean ;
+				case "System.Double" : return OleDbType.Double ;
+				case "System.Byte" : return OleDbType.TinyInt ;
 			}
 			// Any type not listed, such as Guid, Single or byte[], throws, so a table with such a
 			// column cannot have its statements generated here.
