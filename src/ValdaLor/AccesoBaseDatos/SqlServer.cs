@@ -427,20 +427,20 @@ namespace ValdaLor.AccesoBaseDatos
                             pos = where;
                         else
                             pos = txt.Length;
-                        string sub = cmd.CommandText.Substring(pos,
+                        string whereClause = cmd.CommandText.Substring(pos,
                             cmd.CommandText.Length - pos);
-                        string sub2 = cmd.CommandText.Substring(0, pos);
+                        string selectClause = cmd.CommandText.Substring(0, pos);
 
                         // A column list that already has commas is left as it is.
-                        if (sub2.IndexOf(",", 0, sub2.Length) == -1)
+                        if (selectClause.IndexOf(",", 0, selectClause.Length) == -1)
                         {
                             string cols = "";
                             foreach (DataColumn col in dt.Columns)
                                 cols += col.ColumnName + ",";
                             // Drops the trailing comma, for example "A,B," becomes "A,B".
                             cols = cols.Substring(0, cols.Length - 1);
-                            sub2 = sub2.Replace("*", cols);
-                            cmd.CommandText = sub2 + " " + sub;
+                            selectClause = selectClause.Replace("*", cols);
+                            cmd.CommandText = selectClause + " " + whereClause;
                         }
                     }
                 if (this.Transaccion != null)
