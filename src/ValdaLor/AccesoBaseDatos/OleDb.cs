@@ -545,7 +545,7 @@ namespace ValdaLor.AccesoBaseDatos
                 }
 
                 // ComandoSelect is cleared after every load, so a custom query applies to a single
-                // RecordSet call only.
+                // RecuperarTabla call only.
                 this.ComandoSelect = null;
                 
             }
